@@ -1,0 +1,4 @@
+namespace GeCerMS.Core.Models;
+
+/// <summary>Ruoli utenti.</summary>
+public enum RuoloUtente { Admin, Medico, Segreteria }
