@@ -59,12 +59,12 @@ namespace GeCerMS.App
                     using var db = new GeCerMS.Data.AppDbContext(GeCerMS.App.Services.Sessione.DbPath!);
                     // Picks an active administrator, else any active user, else an in-memory
                     // administrator that is not saved.
-                    var u = db.Utenti.FirstOrDefault(x => x.Attivo && x.Ruolo == GeCerMS.Core.Models.RuoloUtente.Amministratore)
+                    var u = db.Utenti.FirstOrDefault(x => x.Attivo && x.Ruolo == GeCerMS.Core.Models.RuoloUtente.Admin)
                             ?? db.Utenti.FirstOrDefault(x => x.Attivo)
-                            ?? new GeCerMS.Core.Models.Utente { Username = "operatore", Ruolo = GeCerMS.Core.Models.RuoloUtente.Amministratore };
+                            ?? new GeCerMS.Core.Models.Utente { Username = "operatore", Ruolo = GeCerMS.Core.Models.RuoloUtente.Admin };
                     GeCerMS.App.Services.Sessione.UtenteCorrente = u;
                 }
-                catch { GeCerMS.App.Services.Sessione.UtenteCorrente = new GeCerMS.Core.Models.Utente { Username = "operatore", Ruolo = GeCerMS.Core.Models.RuoloUtente.Amministratore }; }
+                catch { GeCerMS.App.Services.Sessione.UtenteCorrente = new GeCerMS.Core.Models.Utente { Username = "operatore", Ruolo = GeCerMS.Core.Models.RuoloUtente.Admin }; }
             }
 
             try

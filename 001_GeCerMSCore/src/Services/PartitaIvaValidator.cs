@@ -18,7 +18,7 @@ public static class PartitaIvaValidator
         piva = piva.Trim();
         // Exactly 11 ASCII digits are required after trimming. char.IsDigit would also accept
         // other Unicode digits, which then give wrong values.
-        if (piva.Length != 11 || !piva.All(char.IsDigit))
+        if (piva.Length != 11 || !piva.All(char.IsAsciiDigit))
             return (false, "La partita IVA deve avere 11 cifre.");
 
         int s = 0;

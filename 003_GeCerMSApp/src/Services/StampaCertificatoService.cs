@@ -39,7 +39,7 @@ public static class StampaCertificatoService
         doc.Blocks.Add(new BlockUIContainer(new Separator { Margin = new Thickness(0, 6, 0, 6) }));
 
         // TITOLO → grassetto centrato 18.5, SOTTO: numero e codice di verifica centrati 13
-        P(doc, c.Tipo == TipoCertificato.Agonistica
+        P(doc, c.Tipo == TipoCertificato.Agonistico
               ? "CERTIFICATO DI IDONEITÀ ALLA PRATICA SPORTIVA AGONISTICA"
               : "CERTIFICATO DI IDONEITÀ ALLA PRATICA SPORTIVA NON AGONISTICA", 18.5, true);
         P(doc, "N. " + c.NumeroCompleto + "  •  Codice verifica: " + c.CodiceVerifica, 13, false);
@@ -64,7 +64,7 @@ public static class StampaCertificatoService
         doc.Blocks.Add(tbl);
 
         // ESITO → giustificato 15.5, dist 10/6
-        P(doc, c.Tipo == TipoCertificato.Agonistica
+        P(doc, c.Tipo == TipoCertificato.Agonistico
               ? "Sulla base della visita medica, degli accertamenti strumentali e di laboratorio previsti dal D.M. 18/02/1982 e successive modifiche, risulta in stato di buona salute e IDONEO/A alla pratica di attività sportiva AGONISTICA per la disciplina sopra indicata."
               : "Sulla base della visita medica e del tracciato ECG refertato, ai sensi del D.M. 24/04/2013 e delle Linee Guida ministeriali, risulta in stato di buona salute e non presenta controindicazioni in atto alla pratica di attività sportiva di tipo NON AGONISTICO.",
               15.5, false, TextAlignment.Justify, 10, 6);
@@ -164,7 +164,7 @@ public static class StampaCertificatoService
 
     public static void AnteprimaEStampa(Certificato c)
     {
-        using var db = new AppDbContext(GeCerMS.App.Sessione.DbPath);
+        using var db = new AppDbContext(Sessione.DbPath);
         // First throws if no practice record exists, and if the doctor id matches no row.
         var s = db.Studio.First();
         var m = db.Medici.First(x => x.Id == c.MedicoId);

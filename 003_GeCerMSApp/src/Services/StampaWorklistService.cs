@@ -11,7 +11,7 @@ public static class StampaWorklistService
 {
     public static void AnteprimaEStampa(DateTime giorno)
     {
-        using var db = new AppDbContext(GeCerMS.App.Sessione.DbPath);
+        using var db = new AppDbContext(Sessione.DbPath);
         var s = db.Studio.First();
         // The day runs from midnight inclusive to the next midnight exclusive, so appointments at
         // exactly 00:00 of the next day are excluded.

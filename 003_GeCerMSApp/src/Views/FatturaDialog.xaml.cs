@@ -30,7 +30,7 @@ public partial class FatturaDialog : Window
             T_Anno.Text = anno.ToString();
             T_Num.Text = ProssimoNumero(db, anno).ToString();
             D_Data.SelectedDate = DateTime.Today;
-            C_Stato.SelectedItem = StatoFattura.NonEmessa;
+            C_Stato.SelectedItem = StatoFattura.Emessa;
             if (daCertificatoId != null)
             {
                 CaricaDaCertificato(db, daCertificatoId.Value);
@@ -41,7 +41,7 @@ public partial class FatturaDialog : Window
             var f = db.Fatture.First(x => x.Id == id);
             _pazienteId = f.PazienteId;
             _certId = f.CertificatoId;
-            // A duplicate gets a new current-year number and starts as NonEmessa, but keeps date,
+            // A duplicate gets a new current-year number and starts as Emessa, but keeps date,
             // customer, certificate link and lines of the source invoice.
             if (duplica)
             {
@@ -57,7 +57,7 @@ public partial class FatturaDialog : Window
             D_Data.SelectedDate = f.DataEmissione;
             // The state combo is filled from StatoFattura values, so the casts at save time rely
             // on an item being selected here.
-            C_Stato.SelectedItem = duplica ? StatoFattura.NonEmessa : f.Stato;
+            C_Stato.SelectedItem = duplica ? StatoFattura.Emessa : f.Stato;
             T_Nome.Text = f.ClienteNome;
             T_CF.Text = f.ClienteCodiceFiscale;
             T_Ind.Text = f.ClienteIndirizzo;
@@ -106,7 +106,7 @@ public partial class FatturaDialog : Window
         T_Cert.Text = c.NumeroCompleto + " " + c.CognomeNome;
 
         // Riga automatica dalla voce tariffario collegata al tipo
-        string codice = c.Tipo == TipoCertificato.Agenzia ? "CERT-AG" : "CERT-NAG";
+        string codice = c.Tipo == TipoCertificato.Agonistico ? "CERT-AG" : "CERT-NAG";
         var v = db.VociFatturazione.FirstOrDefault(v => v.Attivo && v.Codice == codice);
         if (v != null)
         {

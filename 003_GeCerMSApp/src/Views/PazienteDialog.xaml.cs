@@ -70,8 +70,8 @@ public partial class PazienteDialog : Window
         // The shared patient object is changed before the trial check, so a refused save still
         // leaves the edited values on it.
         _p.Cognome = T_Cognome.Text.Trim(); _p.Nome = T_Nome.Text.Trim();
-        // Any value other than "F", including an empty one, is stored as Maschile.
-        _p.Sesso = C_Sesso.Text == "F" ? Sesso.Femminile : Sesso.Maschile;
+        // Any value other than "F", including an empty one, is stored as M.
+        _p.Sesso = C_Sesso.Text == "F" ? Sesso.F : Sesso.M;
         _p.DataNascita = D_Nascita.SelectedDate;
         _p.LuogoNascita = T_LuogoN.Text.Trim(); _p.ProvNascita = T_ProvN.Text.Trim().ToUpper();
         _p.CodiceFiscale = T_CF.Text.Trim().ToUpper(); _p.GruppoSanguigno = C_Gruppo.Text.Trim();
