@@ -14,8 +14,8 @@ namespace GeCerMS.App.Views;
 
 public partial class CertificatoDialog : Window
 {
-    private readonly int? _id;
-    private readonly bool _duplica;
+    private int? _id;
+    private bool _duplica;
     private int _pazienteId;
     private List<Medico> _medici = new();
 
@@ -306,6 +306,10 @@ public partial class CertificatoDialog : Window
             T_Anno.Text = nuovo.Anno.ToString();
             T_Num.Text = nuovo.Numero.ToString();
             T_CodVer.Text = nuovo.CodiceVerifica;
+            // The dialog now edits the stored certificate, so a later save updates it and a
+            // later invoice links it by id instead of storing a second one.
+            _id = nuovo.Id;
+            _duplica = false;
             // The certificate is reloaded with its Paziente so that the preview and invoice
             // callers receive the linked patient. The text boxes above are refreshed so the dialog
             // shows the number and verification code actually stored.

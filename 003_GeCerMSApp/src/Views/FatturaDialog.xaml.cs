@@ -158,7 +158,7 @@ public partial class FatturaDialog : Window
         var panel = new System.Windows.Controls.DockPanel();
         var txt = new System.Windows.Controls.TextBox { Margin = new Thickness(8) };
         System.Windows.Controls.DockPanel.SetDock(txt, System.Windows.Controls.Dock.Top);
-        var grd = new System.Windows.Controls.DataGrid { Margin = new Thickness(8) };
+        var grd = new System.Windows.Controls.DataGrid { Margin = new Thickness(8), IsReadOnly = true };
         grd.Columns.Add(new System.Windows.Controls.DataGridTextColumn { Header = "Numero", Binding = new System.Windows.Data.Binding("NumeroCompleto"), Width = 90 });
         grd.Columns.Add(new System.Windows.Controls.DataGridTextColumn { Header = "Paziente", Binding = new System.Windows.Data.Binding("CognomeNome"), Width = 220 });
         grd.Columns.Add(new System.Windows.Controls.DataGridTextColumn { Header = "Emissione", Binding = new System.Windows.Data.Binding("DataEmissione") { StringFormat = "dd/MM/yyyy" }, Width = 100 });

@@ -20,7 +20,7 @@ public class VociWindow : Window
     /// </summary>
     private TextBox _tCod = new(), _tDesc = new(), _tPrezzo = new(), _tIva = new();
     private CheckBox _kAtt = new CheckBox { Content = "Attiva", IsChecked = true, VerticalContentAlignment = VerticalAlignment.Center };
-    private DataGrid _grd = new();
+    private DataGrid _grd = new() { IsReadOnly = true };
     private VoceFatturazione? _sel;
 
     public VociWindow()
