@@ -26,8 +26,10 @@ public static class BackupService
         using var fs = File.Create(out_);
         using var za = new ZipArchive(fs, ZipArchiveMode.Create);
 
-        // 1) DB principale
-        za.CreateEntryFromFile(dbPath, "gecerms.db");
+        // 1) DB principale, read with read/write sharing because the application's own
+        // connection may still hold the file open for writing.
+        using (var db = new FileStream(dbPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+        using (var voce = za.CreateEntry("gecerms.db").Open()) db.CopyTo(voce);
 
         // 2) Allegati (se presenti)
         var allegatiDir = Path.Combine(dir, "Allegati");

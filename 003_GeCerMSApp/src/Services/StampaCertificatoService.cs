@@ -113,11 +113,12 @@ public static class StampaCertificatoService
     {
         try
         {
-            var server = new LocalPrintServer();
+            using var server = new LocalPrintServer();
+            using var code = server.GetPrintQueues();
             PrintQueue? coda = null;
             // The first queue whose name contains "Print to PDF", ignoring case, is used; reading
             // a queue's name can throw, and such queues are skipped.
-            foreach (var q in server.GetPrintQueues())
+            foreach (var q in code)
             {
                 try
                 {

@@ -48,13 +48,13 @@ public partial class AllegatiWindow : Window
         var dlg = new Microsoft.Win32.OpenFileDialog { Multiselect = true };
         if (dlg.ShowDialog() != true) return;
         using var db = new AppDbContext(Sessione.DbPath);
+        int n = 0;
         foreach (var src in dlg.FileNames)
         {
             var nome = Path.GetFileName(src);
-            // A timestamp prefix keeps same-named uploads apart, but two files with the same name
-            // chosen in the same second share one destination and the later overwrites the
-            // earlier.
-            var dest = Path.Combine(Cartella(), $"{DateTime.Now:yyyyMMdd_HHmmss}_{nome}");
+            // A timestamp prefix keeps same-named uploads apart, and the file's place in the
+            // selection keeps apart two files with the same name chosen in one upload.
+            var dest = Path.Combine(Cartella(), $"{DateTime.Now:yyyyMMdd_HHmmss}_{n++}_{nome}");
             File.Copy(src, dest, overwrite: true);
             db.Allegati.Add(new Allegato
             {

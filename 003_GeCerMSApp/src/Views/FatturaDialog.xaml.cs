@@ -41,11 +41,11 @@ public partial class FatturaDialog : Window
             var f = db.Fatture.First(x => x.Id == id);
             _pazienteId = f.PazienteId;
             _certId = f.CertificatoId;
-            // A duplicate gets a new current-year number and starts as Emessa, but keeps date,
-            // customer, certificate link and lines of the source invoice.
+            // A duplicate gets a new number in its date's year and starts as Emessa, but keeps
+            // date, customer, certificate link and lines of the source invoice.
             if (duplica)
             {
-                int anno = DateTime.Now.Year;
+                int anno = f.DataEmissione.Year;
                 T_Anno.Text = anno.ToString();
                 T_Num.Text = ProssimoNumero(db, anno).ToString();
             }
@@ -295,11 +295,13 @@ public partial class FatturaDialog : Window
         try
         {
             using var db = new AppDbContext(Sessione.DbPath);
+            // Header and lines are committed together, so a failed save leaves no invoice behind.
+            using var tx = db.Database.BeginTransaction();
             Fattura f;
             if (_id == null || _duplica)
             {
                 // numero PROGRESSIVO per anno
-                int anno = DateTime.Now.Year;
+                int anno = dt.Year;
                 f = new Fattura
                 {
                     Anno = anno,
@@ -317,7 +319,7 @@ public partial class FatturaDialog : Window
                 };
                 db.Fatture.Add(f);
                 // The header must be saved first so the database assigns f.Id; the lines below
-                // need it as their FatturaId.
+                // need it as their FatturaId. It is committed only with them, by tx.
                 db.SaveChanges();
                 foreach (var r in _righe)
                     db.FatturaRighe.Add(new FatturaRiga
@@ -351,9 +353,10 @@ public partial class FatturaDialog : Window
                     });
                 AuditHelper.Log(db, "Modifica fattura", f.NumeroCompleto);
             }
-            // In the create branch this second SaveChanges commits the lines and the audit entry;
-            // the header was already committed before them.
+            // In the create branch this second SaveChanges writes the lines and the audit entry
+            // after the header, and the commit stores all of them at once.
             db.SaveChanges();
+            tx.Commit();
             // Shows the number actually assigned, which may differ from the preview shown at
             // opening.
             T_Anno.Text = f.Anno.ToString();

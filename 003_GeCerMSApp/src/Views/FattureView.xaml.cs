@@ -67,8 +67,8 @@ public partial class FattureView : UserControl
         if (Sel == null) return;
         using var db = new AppDbContext(Sessione.DbPath);
         var f = db.Fatture.Find(Sel.Id); if (f == null) return;
-        // Toggles only between Pagata and Emessa; an Annullata invoice becomes Pagata, and
-        // pressing again makes it Emessa.
+        // Toggles only between Pagata and Emessa; an Annullata invoice keeps its state.
+        if (f.Stato == StatoFattura.Annullata) { Dialogs.Errore("Fattura annullata."); return; }
         f.Stato = f.Stato == StatoFattura.Pagata ? StatoFattura.Emessa : StatoFattura.Pagata;
         AuditHelper.Log(db, "Stato fattura", f.NumeroCompleto + " -> " + f.Stato);
         db.SaveChanges(); Carica();

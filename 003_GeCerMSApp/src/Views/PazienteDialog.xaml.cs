@@ -22,8 +22,8 @@ public partial class PazienteDialog : Window
         T_Citta.Text = p.Citta; T_ProvR.Text = p.ProvResidenza; T_Tel.Text = p.Telefono; T_Cell.Text = p.Cellulare;
         T_Mail.Text = p.Email; T_Prof.Text = p.Professione; T_Asl.Text = p.Asl; T_Tess.Text = p.TesseraSanitaria;
         T_MedBase.Text = p.MedicoBase; T_Vacc.Text = p.Vaccinazioni; T_Pat.Text = p.Patologie; T_Int.Text = p.Interventi;
-        // Handicap is shown appended to the Protesi text. On save the whole box is written to
-        // Protesi and Handicap is left as it was.
+        // Handicap is shown appended to the Protesi text. On save the box is split again at the
+        // "| Handicap:" marker, so each part goes back to its own field.
         T_Farm.Text = p.Farmaci; T_All.Text = p.Allergie; T_Prot.Text = p.Protesi + (string.IsNullOrWhiteSpace(p.Handicap) ? "" : " | Handicap: " + p.Handicap); T_Note.Text = p.Note;
         K_Ric.IsChecked = p.DaRicontattare; T_Motivo.Text = p.MotivoRicontatto;
         K_Priv.IsChecked = p.ConsensoPrivacy; D_Priv.SelectedDate = p.DataConsensoPrivacy;
@@ -81,7 +81,8 @@ public partial class PazienteDialog : Window
         _p.Professione = T_Prof.Text.Trim(); _p.Asl = T_Asl.Text.Trim(); _p.TesseraSanitaria = T_Tess.Text.Trim();
         _p.MedicoBase = T_MedBase.Text.Trim(); _p.Vaccinazioni = T_Vacc.Text.Trim(); _p.Patologie = T_Pat.Text.Trim();
         _p.Interventi = T_Int.Text.Trim(); _p.Farmaci = T_Farm.Text.Trim(); _p.Allergie = T_All.Text.Trim();
-        _p.Protesi = T_Prot.Text.Trim(); _p.Note = T_Note.Text.Trim();
+        var prot = T_Prot.Text.Split("| Handicap:", 2);
+        _p.Protesi = prot[0].Trim(); _p.Handicap = prot.Length > 1 ? prot[1].Trim() : ""; _p.Note = T_Note.Text.Trim();
         _p.DaRicontattare = K_Ric.IsChecked == true; _p.MotivoRicontatto = T_Motivo.Text.Trim();
         _p.ConsensoPrivacy = K_Priv.IsChecked == true; _p.DataConsensoPrivacy = D_Priv.SelectedDate;
         _p.DataModifica = DateTime.Now;

@@ -98,8 +98,9 @@ public class VociWindow : Window
         if (string.IsNullOrWhiteSpace(_tCod.Text) || string.IsNullOrWhiteSpace(_tDesc.Text))
         { Dialogs.Errore("Codice e descrizione obbligatori."); return; }
         // First tries the current culture with dots turned into commas, then the invariant culture
-        // with commas turned into dots, so "12.50" and "12,50" both give the same price.
-        if (!double.TryParse(_tPrezzo.Text.Replace('.', ','), out var prezzo)
+        // with commas turned into dots, so "12.50" and "12,50" both give the same price. No
+        // thousands separator is taken, so where the comma groups thousands the first try fails.
+        if (!double.TryParse(_tPrezzo.Text.Replace('.', ','), NumberStyles.Float, CultureInfo.CurrentCulture, out var prezzo)
             && !double.TryParse(_tPrezzo.Text.Replace(',', '.'),
                 NumberStyles.Any, CultureInfo.InvariantCulture, out prezzo))
         { Dialogs.Errore("Prezzo non valido."); return; }
