@@ -36,8 +36,8 @@ public partial class DashboardView : UserControl
         var oggi = DateTime.Today;
         // Window includes both ends, today through today plus 30 days. The list is capped at 100,
         // so the card counts the certificates in the database instead.
-        var inScadenza = db.Certificati.Include(c => c.Paziente)
-            .Where(c => c.DataScadenza >= oggi && c.DataScadenza <= oggi.AddDays(30))
+        var scadenza30 = db.Certificati.Where(c => c.DataScadenza >= oggi && c.DataScadenza <= oggi.AddDays(30));
+        var inScadenza = scadenza30.Include(c => c.Paziente)
             .OrderBy(c => c.DataScadenza).Take(100).ToList();
         int scaduti = db.Certificati.Count(c => c.DataScadenza < oggi);
         int daRicontattare = db.Pazienti.Count(p => p.DaRicontattare);
@@ -73,7 +73,7 @@ public partial class DashboardView : UserControl
         KpiCard("📜", "Certificati anno", certAnno.ToString(), "#6C3FB5", "cert", null);
         KpiCard("🗓", "Certificati mese", certMese.ToString(), "#0E9F8A", "cert", null);
         KpiCard("📥", "Non consegnati", nonConsegnati.ToString(), "#E8930C", "cert", "Non consegnati");
-        KpiCard("⚠️", "In scadenza 30gg", db.Certificati.Count(c => c.DataScadenza >= oggi && c.DataScadenza <= oggi.AddDays(30)).ToString(), "#C2410C", "cert", "In scadenza");
+        KpiCard("⚠️", "In scadenza 30gg", scadenza30.Count().ToString(), "#C2410C", "cert", "In scadenza");
         KpiCard("⛔", "Scaduti", scaduti.ToString(), "#C0392B", "cert", "Scaduti");
         // Counts only appointments still scheduled today, while the worklist grid below shows
         // everything except cancelled ones, so the two numbers can differ.
