@@ -40,12 +40,12 @@ public partial class AgendaView : UserControl
         // The filter is matched on the item's displayed text, so renaming a ComboBoxItem silently
         // turns that filter into "show all".
         var filtro = (CmbStato.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? "";
-        if (filtro == "Programmato") q = q.Where(a => (int)a.Stato == (int)StatoAppuntamento.Programmato);
-        if (filtro == "Eseguito")    q = q.Where(a => (int)a.Stato == (int)StatoAppuntamento.Eseguito);
-        if (filtro == "Annullato")   q = q.Where(a => (int)a.Stato == (int)StatoAppuntamento.Annullato);
+        if (filtro == "Programmato") q = q.Where(a => a.Stato == StatoAppuntamento.Programmato);
+        if (filtro == "Eseguito")    q = q.Where(a => a.Stato == StatoAppuntamento.Eseguito);
+        if (filtro == "Annullato")   q = q.Where(a => a.Stato == StatoAppuntamento.Annullato);
         var lista = q.OrderBy(a => a.DataOra).ToList();
         Grd.ItemsSource = lista;
-        int prog = lista.Count(a => (int)a.Stato == (int)StatoAppuntamento.Programmato);
+        int prog = lista.Count(a => a.Stato == StatoAppuntamento.Programmato);
         LblConta.Text = $"{_giorno:dddd dd/MM/yyyy} — {lista.Count} appuntamenti ({prog} programmati)";
     }
 
