@@ -49,11 +49,11 @@ public partial class DashboardView : UserControl
         void KpiCard(string icona, string titolo, string valore, string colore, string tag, string? filtro)
         {
             var card = new Border { Style = (Style)FindResource("Card"), Width = 178, Cursor = System.Windows.Input.Cursors.Hand, Tag = (tag, filtro) };
-            var ci4 = new StackPanel { Orientation = Orientation.Horizontal };
-            ci4.Children.Add(new TextBlock { Text = icona, FontSize = 15, Margin = new Thickness(0, 0, 6, 0) });
-            ci4.Children.Add(new TextBlock { Text = titolo, Foreground = Brushes.Gray, FontSize = 12, VerticalAlignment = VerticalAlignment.Center });
+            var intestazione = new StackPanel { Orientation = Orientation.Horizontal };
+            intestazione.Children.Add(new TextBlock { Text = icona, FontSize = 15, Margin = new Thickness(0, 0, 6, 0) });
+            intestazione.Children.Add(new TextBlock { Text = titolo, Foreground = Brushes.Gray, FontSize = 12, VerticalAlignment = VerticalAlignment.Center });
             var innerStack = new StackPanel();
-            innerStack.Children.Add(ci4);
+            innerStack.Children.Add(intestazione);
             innerStack.Children.Add(new TextBlock
             {
                 Text = valore, FontSize = 26, FontWeight = FontWeights.Bold,
