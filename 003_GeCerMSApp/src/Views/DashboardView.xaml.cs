@@ -3,6 +3,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using Microsoft.EntityFrameworkCore;
+using GeCerMS.Core.Models;
 using GeCerMS.Data;
 using GeCerMS.App.Services;
 
@@ -48,7 +49,7 @@ public partial class DashboardView : UserControl
         KpiPanel.Children.Clear();
         void KpiCard(string icona, string titolo, string valore, string colore, string tag, string? filtro)
         {
-            var card = new Border { Style = (Style)FindResource("Card"), Width = 178, Cursor = System.Windows.Input.Cursors.Hand, Tag = (tag, filtro) };
+            var card = new Border { Style = (Style)FindResource("Card"), Width = 178, Cursor = Cursors.Hand, Tag = (tag, filtro) };
             var intestazione = new StackPanel { Orientation = Orientation.Horizontal };
             intestazione.Children.Add(new TextBlock { Text = icona, FontSize = 15, Margin = new Thickness(0, 0, 6, 0) });
             intestazione.Children.Add(new TextBlock { Text = titolo, Foreground = Brushes.Gray, FontSize = 12, VerticalAlignment = VerticalAlignment.Center });
@@ -57,16 +58,16 @@ public partial class DashboardView : UserControl
             innerStack.Children.Add(new TextBlock
             {
                 Text = valore, FontSize = 26, FontWeight = FontWeights.Bold,
-                Foreground = new SolidColorBrush((Color)System.Windows.Media.ColorConverter.ConvertFromString(colore))
+                Foreground = new SolidColorBrush((Color)ColorConverter.ConvertFromString(colore))
             });
-            var stripe = new Border { Height = 4, CornerRadius = new CornerRadius(2), Background = new SolidColorBrush((Color)System.Windows.Media.ColorConverter.ConvertFromString(colore)), Margin = new Thickness(0, 6, 0, 0) };
+            var stripe = new Border { Height = 4, CornerRadius = new CornerRadius(2), Background = new SolidColorBrush((Color)ColorConverter.ConvertFromString(colore)), Margin = new Thickness(0, 6, 0, 0) };
             innerStack.Children.Add(stripe);
             card.Child = innerStack;
             // The card's Tag holds the (tag, filter) pair that navigation receives; changing the
             // Tag type breaks this cast. Cards with no filter pass null through the forgiving
             // operator.
             card.MouseLeftButtonUp += (_, _) => { var t = ((ValueTuple<string, string?>)card.Tag!); _nav(t.Item1, t.Item2!); };
-            System.Windows.Controls.ToolTipService.SetToolTip(card, "Apri " + titolo);
+            ToolTipService.SetToolTip(card, "Apri " + titolo);
             KpiPanel.Children.Add(card);
         }
         KpiCard("👥", "Pazienti", pazienti.ToString(), "#0F6FDE", "paz", null);
@@ -77,7 +78,7 @@ public partial class DashboardView : UserControl
         KpiCard("⛔", "Scaduti", scaduti.ToString(), "#C0392B", "cert", "Scaduti");
         // Counts only appointments still scheduled today, while the worklist grid below shows
         // everything except cancelled ones, so the two numbers can differ.
-        int apptOggi = db.Appuntamenti.Count(a => a.DataOra >= oggi && a.DataOra < oggi.AddDays(1) && a.Stato == GeCerMS.Core.Models.StatoAppuntamento.Programmato);
+        int apptOggi = db.Appuntamenti.Count(a => a.DataOra >= oggi && a.DataOra < oggi.AddDays(1) && a.Stato == StatoAppuntamento.Programmato);
         KpiCard("📅", "Appuntam. oggi", apptOggi.ToString(), "#0284C7", "ag", null);
         KpiCard("📞", "Da ricontattare", daRicontattare.ToString(), "#7C3AED", "paz", "Da ricontattare");
 
@@ -88,12 +89,12 @@ public partial class DashboardView : UserControl
             .OrderByDescending(c => c.DataEmissione).Take(Sessione.Registrato ? 100 : 3).ToList();
         GrdRic.ItemsSource = db.Pazienti.Where(p => p.DaRicontattare).OrderBy(p => p.Cognome).Take(Sessione.Registrato ? 100 : 3).ToList();
         var domani = oggi.AddDays(1);
-        GrdWork.ItemsSource = db.Appuntamenti.Where(a => a.DataOra >= oggi && a.DataOra < domani && a.Stato != GeCerMS.Core.Models.StatoAppuntamento.Annullato).OrderBy(a => a.DataOra).ToList();
+        GrdWork.ItemsSource = db.Appuntamenti.Where(a => a.DataOra >= oggi && a.DataOra < domani && a.Stato != StatoAppuntamento.Annullato).OrderBy(a => a.DataOra).ToList();
 
         // ----- Fatturazione (mese corrente) -----
         var inizioMese = new DateTime(oggi.Year, oggi.Month, 1);
         // Only a lower bound on the date, so invoices dated later than this month are counted too.
-        var fattureMese = db.Fatture.Where(f => f.DataEmissione >= inizioMese && f.Stato != GeCerMS.Core.Models.StatoFattura.Annullata).ToList();
+        var fattureMese = db.Fatture.Where(f => f.DataEmissione >= inizioMese && f.Stato != StatoFattura.Annullata).ToList();
         KpiCard("🧾", "Fatture mese", fattureMese.Count.ToString(), "#65A30D", "fat", null);
         KpiCard("💶", "Fatturato mese", $"€ {fattureMese.Sum(f => f.Totale):0.00}", "#15803D", "fat", null);
 
@@ -105,7 +106,7 @@ public partial class DashboardView : UserControl
         // The nullable cast makes the database sum return null for a month with no invoices, which
         // becomes 0 instead of failing. Cancelled invoices are excluded here as in the monthly
         // KPI.
-        var valori = mesi.Select(m => db.Fatture.Where(f => f.DataEmissione >= m && f.DataEmissione < m.AddMonths(1) && f.Stato != GeCerMS.Core.Models.StatoFattura.Annullata).Sum(f => (double?)f.Totale) ?? 0).ToList();
+        var valori = mesi.Select(m => db.Fatture.Where(f => f.DataEmissione >= m && f.DataEmissione < m.AddMonths(1) && f.Stato != StatoFattura.Annullata).Sum(f => (double?)f.Totale) ?? 0).ToList();
         // Floor of 1 keeps the divisor non-zero when every month totals zero or less, so the width
         // calculation never divides by zero.
         double max = Math.Max(valori.Max(), 1);
@@ -115,7 +116,7 @@ public partial class DashboardView : UserControl
             row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(52) });
             row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(86) });
-            var lbl = new TextBlock { Text = mesi[i].ToString("MMM yy"), VerticalAlignment = VerticalAlignment.Center, Foreground = System.Windows.Media.Brushes.Gray };
+            var lbl = new TextBlock { Text = mesi[i].ToString("MMM yy"), VerticalAlignment = VerticalAlignment.Center, Foreground = Brushes.Gray };
             // Bars scale to at most 220 units wide against the largest month, with a 6-unit
             // minimum so small positive totals stay visible; zero or negative totals draw no bar.
             // The last bar, the current month, takes the darker colour.
@@ -131,7 +132,7 @@ public partial class DashboardView : UserControl
 
     private void ApriCertificato(object? sel)
     {
-        if (sel is not GeCerMS.Core.Models.Certificato row) return;
+        if (sel is not Certificato row) return;
         var dlg = new CertificatoDialog(row.Id, false);
         // Both branches reload, so the dashboard refreshes whether the dialog was confirmed or
         // not.
@@ -141,8 +142,8 @@ public partial class DashboardView : UserControl
     private void GrdNonCons_Double(object sender, MouseButtonEventArgs e) => ApriCertificato((sender as DataGrid)?.SelectedItem);
     private void GrdRic_Double(object sender, MouseButtonEventArgs e)
     {
-        if (((sender as DataGrid)?.SelectedItem is not GeCerMS.Core.Models.Paziente p)) return;
-        using var db = new GeCerMS.Data.AppDbContext(GeCerMS.App.Services.Sessione.DbPath);
+        if ((sender as DataGrid)?.SelectedItem is not Paziente p) return;
+        using var db = new AppDbContext(Sessione.DbPath);
         // Fetches a fresh entity from a new context instead of editing the grid row, which came
         // from a context that is already disposed.
         var obj = db.Pazienti.Find(p.Id);
@@ -152,7 +153,7 @@ public partial class DashboardView : UserControl
     }
     private void GrdWork_Double(object sender, MouseButtonEventArgs e)
     {
-        if (((sender as DataGrid)?.SelectedItem is not GeCerMS.Core.Models.Appuntamento a)) return;
+        if ((sender as DataGrid)?.SelectedItem is not Appuntamento a) return;
         var dlg = new AppuntamentoDialog(a.DataOra.Date, a.Id);
         if (dlg.ShowDialog() == true) Carica();
     }
