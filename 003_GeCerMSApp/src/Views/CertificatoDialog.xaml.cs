@@ -46,7 +46,7 @@ public partial class CertificatoDialog : Window
         }
 
         var c = db.Certificati.Include(x => x.Paziente).First(x => x.Id == id);
-        _pazienteId = duplica ? c.PazienteId : c.PazienteId;
+        _pazienteId = c.PazienteId;
         if (duplica)
         {
             var anno = DateTime.Now.Year;

@@ -134,9 +134,9 @@ public partial class DashboardView : UserControl
     {
         if (sel is not Certificato row) return;
         var dlg = new CertificatoDialog(row.Id, false);
-        // Both branches reload, so the dashboard refreshes whether the dialog was confirmed or
-        // not.
-        if (dlg.ShowDialog() == true) Carica(); else Carica();
+        // The dashboard reloads whether the dialog was confirmed or not.
+        dlg.ShowDialog();
+        Carica();
     }
     private void GrdScad_Double(object sender, MouseButtonEventArgs e) => ApriCertificato((sender as DataGrid)?.SelectedItem);
     private void GrdNonCons_Double(object sender, MouseButtonEventArgs e) => ApriCertificato((sender as DataGrid)?.SelectedItem);
