@@ -130,7 +130,7 @@ public static class DatabaseService
 
             // File.Create overwrites an existing zip at the destination.
             using var zs = File.Create(destZip);
-            using var zip = new System.IO.Compression.ZipArchive(zs, System.IO.Compression.ZipArchiveMode.Create);
+            using var zip = new ZipArchive(zs, ZipArchiveMode.Create);
             zip.CreateEntryFromFile(temp, "gecerms.db");
 
             var dir = Path.GetDirectoryName(Path.GetFullPath(dbCorrente))!;

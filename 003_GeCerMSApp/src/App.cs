@@ -56,15 +56,15 @@ namespace GeCerMS.App
                 // Senza login: pre-imposta l'utente amministrativo.
                 try
                 {
-                    using var db = new GeCerMS.Data.AppDbContext(GeCerMS.App.Services.Sessione.DbPath!);
+                    using var db = new AppDbContext(Services.Sessione.DbPath);
                     // Picks an active administrator, else any active user, else an in-memory
                     // administrator that is not saved.
                     var u = db.Utenti.FirstOrDefault(x => x.Attivo && x.Ruolo == GeCerMS.Core.Models.RuoloUtente.Admin)
                             ?? db.Utenti.FirstOrDefault(x => x.Attivo)
                             ?? new GeCerMS.Core.Models.Utente { Username = "operatore", Ruolo = GeCerMS.Core.Models.RuoloUtente.Admin };
-                    GeCerMS.App.Services.Sessione.UtenteCorrente = u;
+                    Services.Sessione.UtenteCorrente = u;
                 }
-                catch { GeCerMS.App.Services.Sessione.UtenteCorrente = new GeCerMS.Core.Models.Utente { Username = "operatore", Ruolo = GeCerMS.Core.Models.RuoloUtente.Admin }; }
+                catch { Services.Sessione.UtenteCorrente = new GeCerMS.Core.Models.Utente { Username = "operatore", Ruolo = GeCerMS.Core.Models.RuoloUtente.Admin }; }
             }
 
             try

@@ -39,7 +39,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private void Vai(Button b, System.Windows.Controls.UserControl v)
+    private void Vai(Button b, UserControl v)
     {
         // Only one button carries NavActive at a time. The previous one is reset before the new
         // one is marked. Both styles must exist as resources, or FindResource throws.
@@ -151,6 +151,6 @@ public partial class MainWindow : Window
         VociWindow vw = new VociWindow();
         vw.ShowDialog();
     }
-    private void MenuInfo_Click(object sender, RoutedEventArgs e) { Views.InfoWindow iw = new Views.InfoWindow(); iw.ShowDialog(); }
+    private void MenuInfo_Click(object sender, RoutedEventArgs e) { InfoWindow iw = new InfoWindow(); iw.ShowDialog(); }
     private void Esci_Click(object sender, RoutedEventArgs e) => Close();
 }

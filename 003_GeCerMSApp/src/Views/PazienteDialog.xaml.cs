@@ -4,6 +4,7 @@ using System.Windows;
 using GeCerMS.App.Services;
 using GeCerMS.Core.Models;
 using GeCerMS.Core.Services;
+using GeCerMS.Data;
 
 namespace GeCerMS.App.Views;
 
@@ -52,7 +53,7 @@ public partial class PazienteDialog : Window
             $"CONSENSO AL TRATTAMENTO DEI DATI (GDPR UE 2016/679)\n\n" +
             $"Il sottoscritto {T_Cognome.Text} {T_Nome.Text} (CF {T_CF.Text}) dichiara di aver ricevuto l'informativa e di acconsentire al trattamento dei dati personali e sanitari per finalità di certificazione sportiva.\n\n" +
             "Data ___________   Firma ___________________________")));
-        GeCerMS.App.Services.StampaCertificatoService.FinestraAnteprima("Modulo privacy", doc, "Privacy");
+        StampaCertificatoService.FinestraAnteprima("Modulo privacy", doc, "Privacy");
     }
 
     private void Annulla_Click(object s, RoutedEventArgs e) => DialogResult = false;
@@ -88,7 +89,7 @@ public partial class PazienteDialog : Window
         _p.DataModifica = DateTime.Now;
         try
         {
-            using var db = new GeCerMS.Data.AppDbContext(GeCerMS.App.Services.Sessione.DbPath);
+            using var db = new AppDbContext(Sessione.DbPath);
             // Trial limit applies only to new records when unregistered. The count is taken before
             // the Add, so with 3 stored patients the fourth is refused, while edits always go
             // through.
@@ -105,11 +106,11 @@ public partial class PazienteDialog : Window
             else db.Pazienti.Update(_p);
             // The audit entry goes into the same context, so SaveChanges writes it together with
             // the patient.
-            GeCerMS.App.Services.AuditHelper.Log(db, _nuovo ? "Crea paziente" : "Modifica paziente", _p.CognomeNome);
+            AuditHelper.Log(db, _nuovo ? "Crea paziente" : "Modifica paziente", _p.CognomeNome);
             // DialogResult becomes true only after a successful save; any exception keeps the
             // dialog open.
             db.SaveChanges(); DialogResult = true;
         }
-        catch (System.Exception ex) { GeCerMS.App.Services.Dialogs.Errore("Errore salvataggio:\n" + ex.Message); }
+        catch (Exception ex) { Dialogs.Errore("Errore salvataggio:\n" + ex.Message); }
     }
 }
