@@ -111,9 +111,9 @@ public partial class MainWindow : Window
         };
         if (dlg.ShowDialog() != true) return;
         // A non-null result means the file failed the check. Nothing is restored in that case.
-        string? err0 = Data.DatabaseService.VerificaDatabase(dlg.FileName);
-        if (err0 != null) { 
-            Dialogs.Errore("Importazione annullata:\n" + err0); 
+        string? errore = Data.DatabaseService.VerificaDatabase(dlg.FileName);
+        if (errore != null) { 
+            Dialogs.Errore("Importazione annullata:\n" + errore); 
             return;
         }
         if (!Dialogs.Conferma($"Il database '{dlg.FileName}' è valido.\n\nConfermi il ripristino? Il database attuale verrà prima salvato come gecmes-backup-DATA-ORA.db nella stessa cartella.\nContinuare?")) return;
