@@ -19,11 +19,11 @@ public static class BackupService
         // The name has one-second resolution, so two backups within the same second collide and
         // File.Create overwrites the first.
         var nome = $"gecerms_backup_{DateTime.Now:yyyyMMdd_HHmmss}.zip";
-        var out_ = Path.Combine(backupDir, nome);
+        var destZip = Path.Combine(backupDir, nome);
 
         // The archive is only complete when za is disposed at method exit; the returned path
         // should not be read before returning.
-        using var fs = File.Create(out_);
+        using var fs = File.Create(destZip);
         using var za = new ZipArchive(fs, ZipArchiveMode.Create);
 
         // 1) DB principale, read with read/write sharing because the application's own
@@ -47,6 +47,6 @@ public static class BackupService
         var cfg = Path.Combine(AppContext.BaseDirectory, "gecerms.config.json");
         if (File.Exists(cfg)) za.CreateEntryFromFile(cfg, "gecerms.config.json");
 
-        return out_;
+        return destZip;
     }
 }
