@@ -6,10 +6,10 @@ public enum Sesso { M = 0, F = 1 }
 /// <summary>Paziente in anagrafica.</summary>
 public class Paziente
 {
+    public int Id { get; set; }
     /// <summary>
     /// The Sesso default is M (value 0), matching the stored numeric codes.
     /// </summary>
-    public int Id { get; set; }
     public Sesso Sesso { get; set; } = Sesso.M;
     public string Cognome { get; set; } = "";
     public string Nome { get; set; } = "";
