@@ -14,13 +14,13 @@ namespace GeCerMS.App.Views;
 /// <summary>Gestione voci di fatturazione (tariffario).</summary>
 public class VociWindow : Window
 {
+    private TextBox _tCod = new(), _tDesc = new(), _tPrezzo = new(), _tIva = new();
+    private CheckBox _kAtt = new CheckBox { Content = "Attiva", IsChecked = true, VerticalContentAlignment = VerticalAlignment.Center };
+    private DataGrid _grd = new() { IsReadOnly = true };
     /// <summary>
     /// _sel is the entry being edited; while it is null, Salva adds a new entry instead of updating
     /// one.
     /// </summary>
-    private TextBox _tCod = new(), _tDesc = new(), _tPrezzo = new(), _tIva = new();
-    private CheckBox _kAtt = new CheckBox { Content = "Attiva", IsChecked = true, VerticalContentAlignment = VerticalAlignment.Center };
-    private DataGrid _grd = new() { IsReadOnly = true };
     private VoceFatturazione? _sel;
 
     public VociWindow()
