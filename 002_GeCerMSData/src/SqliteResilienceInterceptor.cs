@@ -47,9 +47,8 @@ public static class SqliteErrorCodes
 
     public static bool IsTransient(SqliteException ex)
     {
-        var code = ex.SqliteErrorCode;
         // Extended result codes are not unwrapped here, so only the primary values 5 and 6 count
         // as transient.
-        return code is Busy or Locked;
+        return ex.SqliteErrorCode is Busy or Locked;
     }
 }
